@@ -6,7 +6,7 @@ public static class ModelCatalogService
 {
     public static async Task<ModelManifest> LoadAsync(
         string manifestPath,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var json = await File.ReadAllTextAsync(manifestPath, cancellationToken);
         return ModelManifestValidator.ParseAndValidate(json);

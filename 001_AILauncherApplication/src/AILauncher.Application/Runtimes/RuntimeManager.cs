@@ -10,7 +10,7 @@ public sealed class RuntimeManager(
         providers.ToDictionary(provider => provider.Id, StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    public async Task AcquireAsync(string runtimeId, string ownerId, CancellationToken cancellationToken)
+    public async Task AcquireAsync(string runtimeId, string ownerId, CancellationToken cancellationToken = default)
     {
         ValidateOwner(ownerId);
         var provider = GetProvider(runtimeId);
@@ -42,7 +42,7 @@ public sealed class RuntimeManager(
         }
     }
 
-    public async Task ReleaseAsync(string runtimeId, string ownerId, CancellationToken cancellationToken)
+    public async Task ReleaseAsync(string runtimeId, string ownerId, CancellationToken cancellationToken = default)
     {
         ValidateOwner(ownerId);
         var provider = GetProvider(runtimeId);

@@ -2,7 +2,7 @@ namespace AILauncher.Core.Configuration;
 
 public interface IConfigurationService
 {
-    Task<string?> GetAsync(string key, CancellationToken cancellationToken);
-    Task SetAsync(string key, string value, CancellationToken cancellationToken);
+    Task<string?> GetAsync(string key, CancellationToken cancellationToken = default);
+    Task SetAsync(string key, string value, CancellationToken cancellationToken = default);
     Task RemoveAsync(string key, CancellationToken cancellationToken);
 }

@@ -6,3 +6,10 @@ public interface IInstalledModelStore
     Task SaveAsync(InstalledModel model, CancellationToken cancellationToken);
     Task RemoveAsync(string modelId, CancellationToken cancellationToken);
 }
+
+public sealed record InstalledModel(
+    string Id,
+    string? Version,
+    string Runtime,
+    DateTimeOffset InstalledAt,
+    DateTimeOffset VerifiedAt);
