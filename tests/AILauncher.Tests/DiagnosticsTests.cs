@@ -38,6 +38,7 @@ public sealed class DiagnosticsTests
         WriteResources(folder, "uk-UA", ("CloseButton", "Закрити"), ("ChatRoleUser", " "));
         var error = Assert.Throws<InvalidOperationException>(() => LocalizationSmokeCheck.Run(folder.Path));
         Assert.Contains("uk-UA lacks ChatRoleUser", error.Message);
+        LocalizationSmokeCheck.Run(Repository.App);
     }
 
     [Fact]

@@ -31,6 +31,15 @@ public sealed class ModelCatalogTests
         Assert.Equal("llama3.2:3b", manifest.Presets[1].OllamaModel);
     }
 
+    [Fact]
+    public async Task The_shipped_catalogue_loads_with_ollama_presets()
+    {
+        var manifest = await ModelCatalogService.LoadAsync(Path.Combine(Repository.App, "models.manifest.json"));
+
+        Assert.NotEmpty(manifest.Presets);
+        Assert.All(manifest.Presets, preset => Assert.Contains(":", preset.OllamaModel));
+    }
+
     public static TheoryData<string> InvalidManifests => new()
     {
         "{ not json",

@@ -30,10 +30,7 @@ public sealed class OllamaRuntimeTests : IDisposable
     {
         var stub = Path.Combine(Root, "runtimes", "ollama", "ollama");
         Directory.CreateDirectory(Path.GetDirectoryName(stub)!);
-        var repository = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(repository.FullName, "stubs", "ollama")))
-            repository = repository.Parent!;
-        File.Copy(Path.Combine(repository.FullName, "stubs", "ollama"), stub);
+        File.Copy(Path.Combine(Repository.Root, "stubs", "ollama"), stub);
         File.SetUnixFileMode(stub, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
         var found = await OllamaBootstrapper.EnsureAvailableAsync(CancellationToken.None, Root);

@@ -3,6 +3,22 @@ using System.Net.Sockets;
 
 namespace AILauncher.Tests;
 
+public static class Repository
+{
+    /// <summary>The checkout's root folder, found upwards from the test's output folder.</summary>
+    public static string Root { get; } = FindRoot();
+
+    private static string FindRoot()
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(System.IO.Path.Combine(folder.FullName, "stubs", "ollama")))
+            folder = folder.Parent!;
+        return folder.FullName;
+    }
+
+    public static string App => System.IO.Path.Combine(Root, "004_LauncherApp", "src");
+}
+
 /// <summary>A folder of the test's own, removed afterwards.</summary>
 public sealed class TempFolder : IDisposable
 {

@@ -529,7 +529,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IDisposable
             ModelsNotice.Severity = InfoBarSeverity.Warning;
             ModelsNotice.Message = string.Format(CultureInfo.CurrentCulture, _resources.GetString("InstallCancelledMessage"), model.Name);
         }
-        catch (Exception error) when (error is IOException or InvalidOperationException or System.Net.Http.HttpRequestException or UnauthorizedAccessException or TimeoutException)
+        catch (Exception error) when (error is IOException or InvalidDataException or InvalidOperationException or System.Net.Http.HttpRequestException or UnauthorizedAccessException or TimeoutException)
         {
             ModelsNotice.Severity = InfoBarSeverity.Error;
             ModelsNotice.Message = string.Format(CultureInfo.CurrentCulture, _resources.GetString("InstallFailedMessage"), model.Name, error.Message);
