@@ -39,10 +39,10 @@ public sealed class DownloadManager(HttpClient http, IJobStore jobs, IVerifiedFi
                 DateTimeOffset.UtcNow),
             token);
 
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(request.TemporaryFile))!);
         try
         {
             await SaveAsync(JobState.Running, null, cancellationToken);
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(request.TemporaryFile))!);
             using (var response = await http.GetAsync(request.Source, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
             {
                 response.EnsureSuccessStatusCode();
