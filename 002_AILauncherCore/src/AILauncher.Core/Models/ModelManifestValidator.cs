@@ -7,7 +7,7 @@ namespace AILauncher.Core.Models;
 /// </summary>
 public static class ModelManifestValidator
 {
-    public const int SupportedSchemaVersion = 1;
+    private const int SupportedSchemaVersion = 1;
 
     public static ModelManifest ParseAndValidate(string json)
     {

@@ -5,14 +5,12 @@ public sealed class CrashLogWriter(string directory)
 {
     private static readonly object Gate = new();
 
-    public string LogPath => Path.Combine(directory, "crash.log");
-
     public void Write(string source, Exception exception)
     {
         lock (Gate)
         {
             Directory.CreateDirectory(directory);
-            File.AppendAllText(LogPath, $"{DateTimeOffset.UtcNow:O} [{source}] {exception}{Environment.NewLine}{Environment.NewLine}");
+            File.AppendAllText(Path.Combine(directory, "crash.log"), $"{DateTimeOffset.UtcNow:O} [{source}] {exception}{Environment.NewLine}{Environment.NewLine}");
         }
     }
 }
