@@ -26,6 +26,6 @@ public static class OllamaBootstrapper
         }
 
         return Task.FromResult<(bool, string?, string)>((false, null,
-            $"Ollama ({ExecutableName}) was not found. Looked in: {string.Join("; ", folders)}. Install Ollama or place it in {(storageRoot is null ? "the storage folder's runtimes\\ollama" : Path.Combine(storageRoot, "runtimes", "ollama"))}."));
+            $"Ollama ({ExecutableName}) was not found. Looked in: {string.Join("; ", folders)}."));
     }
 }
