@@ -9,7 +9,9 @@ public static class Program
     private static int _pendingActivation;
 
     [STAThread]
-    public static async Task Main(string[] args)
+    public static void Main(string[] args) => MainAsync(args).GetAwaiter().GetResult();
+
+    private static async Task MainAsync(string[] args)
     {
         WinRT.ComWrappersSupport.InitializeComWrappers();
         if (args.Contains("--verify-localization", StringComparer.Ordinal))
