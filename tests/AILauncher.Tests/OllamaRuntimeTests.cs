@@ -87,6 +87,34 @@ public sealed class OllamaRuntimeTests : IDisposable
     }
 
     [Fact]
+    public async Task A_second_owner_cancelled_while_the_state_is_read_leaves_the_runtime_to_its_first_owner()
+    {
+        var (provider, runtime, _) = await JoinAsync();
+        await runtime.AcquireAsync("ollama", "startup:text");
+
+        using var cancel = new CancellationTokenSource();
+        using var cancelled = new RuntimeManager([provider], new CancellingStateStore(new SqliteRuntimeStateStore(Database), cancel));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled.AcquireAsync("ollama", "install", cancel.Token));
+
+        var state = await new SqliteRuntimeStateStore(Database).GetAsync("ollama", CancellationToken.None);
+        Assert.Equal(RuntimeState.Running, state?.State);
+        Assert.Contains("startup:text", state!.Owners);
+        await runtime.ReleaseAsync("ollama", "startup:text");
+    }
+
+    /// <summary>The user cancels just as the runtime's state is being read.</summary>
+    private sealed class CancellingStateStore(IRuntimeStateStore store, CancellationTokenSource cancel) : IRuntimeStateStore
+    {
+        public Task<PersistedRuntimeState?> GetAsync(string runtimeId, CancellationToken cancellationToken)
+        {
+            cancel.Cancel();
+            return store.GetAsync(runtimeId, cancellationToken);
+        }
+
+        public Task SaveAsync(PersistedRuntimeState state, CancellationToken cancellationToken) => store.SaveAsync(state, cancellationToken);
+    }
+
+    [Fact]
     public async Task A_model_that_ollama_refuses_fails_with_its_message()
     {
         var (_, runtime, installer) = await JoinAsync();

@@ -15,6 +15,7 @@ public sealed class RuntimeManager(
         ValidateOwner(ownerId);
         var provider = GetProvider(runtimeId);
         await _gate.WaitAsync(cancellationToken);
+        var starting = false;
         try
         {
             var current = await stateStore.GetAsync(provider.Id, cancellationToken);
@@ -23,13 +24,16 @@ public sealed class RuntimeManager(
                 && (await provider.HealthCheckAsync(cancellationToken)).State == RuntimeState.Running)
                 return;
             if ((await provider.HealthCheckAsync(cancellationToken)).State != RuntimeState.Running)
+            {
+                starting = true;
                 await provider.StartAsync(cancellationToken);
+            }
             owners.Add(ownerId);
             await stateStore.SaveAsync(
                 new(provider.Id, RuntimeState.Running, current?.ProcessId, owners, DateTimeOffset.UtcNow),
                 cancellationToken);
         }
-        catch (Exception)
+        catch (Exception) when (starting)
         {
             await stateStore.SaveAsync(
                 new(provider.Id, RuntimeState.Failed, null, new HashSet<string>(), DateTimeOffset.UtcNow),
