@@ -16,7 +16,7 @@ public static class Repository
         return folder.FullName;
     }
 
-    public static string App => System.IO.Path.Combine(Root, "004_LauncherApp", "src");
+    public static string App => System.IO.Path.Combine(Root, "src", "LauncherApp");
 }
 
 /// <summary>A folder of the test's own, removed afterwards.</summary>
