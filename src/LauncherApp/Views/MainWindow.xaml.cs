@@ -6,7 +6,7 @@ using AILauncher.Application.Downloads;
 using AILauncher.Application.Models;
 using AILauncher.Application.Runtimes;
 using AILauncher.Core.Models;
-using AILauncher.Core.Processes;
+using AILauncher.Core.Networking;
 using AILauncher.Infrastructure.Database;
 using AILauncher.Infrastructure.Hardware;
 using AILauncher.Infrastructure.Networking;
@@ -25,14 +25,19 @@ using System.Globalization;
 
 namespace AILauncher.App;
 
-public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IDisposable
+public sealed partial class MainWindow : Window, IDisposable
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(3) };
     static readonly HttpClient ChatHttp = new() { Timeout = TimeSpan.FromMinutes(10) };
     static readonly ProcessManager ApiProcesses = new();
     readonly LocalServerManager _localServer;
-    readonly WindowsHardwareService _hardware = new(new NvidiaSmiClient("nvidia-smi.exe")); readonly string _storagePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AI Launcher");
-    readonly IConfigurationService _configuration; readonly string _databasePath; readonly ObservableCollection<ChatMessage> _chatMessages = []; readonly ResourceLoader _resources = new(); readonly Dictionary<string, ModelDefinition> _models = new(StringComparer.OrdinalIgnoreCase);
+    readonly WindowsHardwareService _hardware = new(new NvidiaSmiClient("nvidia-smi.exe"));
+    readonly string _storagePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AI Launcher");
+    readonly IConfigurationService _configuration;
+    readonly string _databasePath;
+    readonly ObservableCollection<ChatMessage> _chatMessages = [];
+    readonly ResourceLoader _resources = new();
+    readonly Dictionary<string, ModelDefinition> _models = new(StringComparer.OrdinalIgnoreCase);
     bool _updatingServerToggle;
     CancellationTokenSource? _modelInstallCancellation;
     ProcessManager? _runtimeProcesses;
@@ -47,7 +52,14 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IDisposable
     {
         _configuration = configuration;
         _databasePath = databasePath;
-        InitializeComponent(); Title = "oblerel"; var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AI Launcher"); _localServer = new LocalServerManager(Http, ApiProcesses, new WindowsDpapiSecretStorage(Path.Combine(root, "secrets")), Path.Combine(AppContext.BaseDirectory, "api", "oblerel.Api.exe"), Path.Combine(AppContext.BaseDirectory, "api")); RefreshStatusAsync(); LoadModelsAsync(); InitializeLanguageAsync();ChatMessages.ItemsSource = _chatMessages; Closed += OnClosed;
+        InitializeComponent();
+        Title = "oblerel";
+        _localServer = new LocalServerManager(Http, ApiProcesses, new WindowsDpapiSecretStorage(Path.Combine(_storagePath, "secrets")), Path.Combine(AppContext.BaseDirectory, "api", "oblerel.Api.exe"), Path.Combine(AppContext.BaseDirectory, "api"));
+        RefreshStatusAsync();
+        LoadModelsAsync();
+        InitializeLanguageAsync();
+        ChatMessages.ItemsSource = _chatMessages;
+        Closed += OnClosed;
     }
     
     private async Task InitializeLanguageAsync()
@@ -323,8 +335,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IDisposable
             StopSelectedAiButton.IsEnabled = true;
             await RefreshStatusAsync();
         }
-        catch (Exception error) when (error is IOException or InvalidOperationException or System.Net.Http.HttpRequestException or OperationCanceledException
-                                      or TimeoutException or System.Text.Json.JsonException)
+        catch (Exception error) when (error is IOException or InvalidOperationException or HttpRequestException or OperationCanceledException
+                                      or TimeoutException or JsonException)
         {
             if (acquired && _startupRuntimeAcquired)
             {
@@ -376,11 +388,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IDisposable
             return;
         }
         _runtimeProcesses = new ProcessManager();
-        IProcessManager processes = _runtimeProcesses;
-        string path = executable;
         string? directory = Path.GetDirectoryName(executable);
         string? runtimeDataPath = await _configuration.GetAsync("storage.root");
-        _ollamaProvider = new OllamaRuntimeProvider(Http, processes, path, directory, Path.Combine(runtimeDataPath ?? _storagePath, "models", "ollama"), 19435);
+        _ollamaProvider = new OllamaRuntimeProvider(Http, _runtimeProcesses, executable, directory, Path.Combine(runtimeDataPath ?? _storagePath, "models", "ollama"), 19435);
         _runtimeManager = new RuntimeManager([_ollamaProvider], new SqliteRuntimeStateStore(_databasePath));
     }
     
@@ -477,10 +487,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IDisposable
         ModelsNotice.IsOpen = true;
         try
         {
-            var path = await _configuration.GetAsync("storage.root") ?? Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "AI Launcher",
-                "models");
+            var path = await _configuration.GetAsync("storage.root") ?? Path.Combine(_storagePath, "models");
             Directory.CreateDirectory(path);
             if (string.Equals(model.Runtime, "ollama", StringComparison.OrdinalIgnoreCase))
             {
@@ -514,7 +521,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IDisposable
                 });
                 var installer = new ModelInstallationService(
                     new DownloadManager(Http, new SqliteJobStore(_databasePath), new VerifiedFilePromoter()),
-                    new AILauncher.Infrastructure.Processes.CommandRunner(),
+                    new CommandRunner(),
                     new SqliteInstalledModelStore(_databasePath),
                     string.Empty,
                     path);
@@ -529,7 +536,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IDisposable
             ModelsNotice.Severity = InfoBarSeverity.Warning;
             ModelsNotice.Message = string.Format(CultureInfo.CurrentCulture, _resources.GetString("InstallCancelledMessage"), model.Name);
         }
-        catch (Exception error) when (error is IOException or InvalidDataException or InvalidOperationException or System.Net.Http.HttpRequestException or UnauthorizedAccessException or TimeoutException)
+        catch (Exception error) when (error is IOException or InvalidDataException or InvalidOperationException or HttpRequestException or UnauthorizedAccessException or TimeoutException)
         {
             ModelsNotice.Severity = InfoBarSeverity.Error;
             ModelsNotice.Message = string.Format(CultureInfo.CurrentCulture, _resources.GetString("InstallFailedMessage"), model.Name, error.Message);
@@ -585,8 +592,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, IDisposable
     async Task RefreshStatusAsync()
     {
         var ollama = await IsHealthyAsync("http://127.0.0.1:19435/api/tags");
-        var comfy = await IsHealthyAsync("http://127.0.0.1:8188/system_stats");
-        var api = await IsHealthyAsync("http://127.0.0.1:19434/health");
+        var comfy = await IsHealthyAsync(DefaultEndpoints.ComfyUi.HttpUri("/system_stats").AbsoluteUri);
+        var api = await IsHealthyAsync(DefaultEndpoints.LauncherApi.HttpUri("/health").AbsoluteUri);
         OllamaStatus.Text = StatusText(ollama);
         ComfyStatus.Text = StatusText(comfy);
         ApiStatus.Text = StatusText(api);
