@@ -15,11 +15,19 @@ public sealed class WindowsHardwareService(NvidiaSmiClient nvidia) : IHardwareMo
         var (cpu, totalKb, freeKb) = await Task.Run(() =>
         {
             using var processors = new ManagementObjectSearcher("SELECT LoadPercentage FROM Win32_Processor");
-            var loads = processors.Get().Cast<ManagementObject>()
-                .Select(processor => Convert.ToDouble(processor["LoadPercentage"] ?? 0))
+            using var processorResults = processors.Get();
+            var loads = processorResults.Cast<ManagementObject>()
+                .Select(processor =>
+                {
+                    using (processor)
+                    {
+                        return Convert.ToDouble(processor["LoadPercentage"] ?? 0);
+                    }
+                })
                 .ToArray();
             using var system = new ManagementObjectSearcher("SELECT TotalVisibleMemorySize, FreePhysicalMemory FROM Win32_OperatingSystem");
-            var os = system.Get().Cast<ManagementObject>().First();
+            using var systemResults = system.Get();
+            using var os = systemResults.Cast<ManagementObject>().First();
             return (loads.Length == 0 ? 0 : loads.Average(),
                 Convert.ToDouble(os["TotalVisibleMemorySize"]),
                 Convert.ToDouble(os["FreePhysicalMemory"]));
